@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 
@@ -93,6 +94,9 @@ internal class FileManager
     {
         // Paths already carrying the prefix are passed through unchanged, since GetFullPath would
         // not accept them as given here.
-        return path.StartsWith(LongPathPrefix) ? path : LongPathPrefix + Path.GetFullPath(path);
+        // A share path \\server\share takes the form \\?\UNC\server\share.
+        return path.StartsWith(LongPathPrefix)
+            ? path
+            : LongPathPrefix + Regex.Replace(Path.GetFullPath(path), @"^\\\\", @"UNC\");
     }
 }
